@@ -17,6 +17,15 @@ using System.IO;
 namespace Melody_DFU
 {
 	/// <summary>
+	/// Carries a whole-number progress value, unlike the float in dfu_callback.
+	/// </summary>
+	public delegate void ProgressDelegate(int percent);
+	/// <summary>
+	/// The complete flag marks the final status message.
+	/// </summary>
+	public delegate void StatusDelegate(string str, bool complete);
+
+	/// <summary>
 	/// Interaction logic for MainWindow.xaml
 	/// </summary>
 	public partial class MainWindow : Window
@@ -178,6 +187,14 @@ namespace Melody_DFU
 		//called from thread
 		public void log(bool isStatus, string str)
 		{
+			if (isStatus)
+			{
+				update_status(str, false);
+			}
+			else
+			{
+				Trace.WriteLine(str);
+			}
 		}
 
 		private void listPorts(string[] ports)

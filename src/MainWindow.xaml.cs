@@ -86,11 +86,8 @@ namespace Melody_DFU
 			string filename = "Melody DFU File";
 			if (files.Length > 0)
 			{
-				// Joins the exe directory with the relative name: "C:\App" + ".\fw.dfu" gives
-				// "C:\App.\fw.dfu", and the Replace yields "C:\App\fw.dfu".
-				filename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				filename += files[0];
-				filename = filename.Replace(".\\", "\\");
+				// The file found in the working folder, with its full path.
+				filename = Path.GetFullPath(files[0]);
 				UpdateFileInfo(filename);
 			}
 
@@ -175,10 +172,14 @@ namespace Melody_DFU
 				}
 				else
 				{
-					// Data files carry a Unix time in the fourth entry; fewer than four entries or
-					// a non-numeric value throws here.
-					DateTime here = UnixTimeStampToDateTime(Convert.ToDouble(data_entries[3]));
-					string dfu_updated = here.ToString();
+					// Data files carry a Unix time in the fourth entry; a missing entry is shown
+					// empty and a non-numeric one as it stands.
+					string dfu_updated = data_entries.Length > 3 ? data_entries[3] : string.Empty;
+					double seconds;
+					if (double.TryParse(dfu_updated, out seconds))
+					{
+						dfu_updated = UnixTimeStampToDateTime(seconds).ToString();
+					}
 					file_info.Text += "Build: " + dfu_updated + '\n';
 				}
 			}
@@ -271,23 +272,27 @@ namespace Melody_DFU
 			if (nPosBuild >= 0 && nPosDevName >= 0)
 			{
 				string[] buildArray = entries[nPosBuild].Split(' ');
-				string dev_updated;
-				// The stamp is the second word of the build line: with '_' it must match
-				// yyyyMMdd_Hmmss or ParseExact throws; otherwise it is read as a Unix time.
-				if (buildArray[1].ToCharArray().Contains('_'))
+				string stamp = buildArray.Length > 1 ? buildArray[1] : string.Empty;
+				string dev_updated = stamp;
+				DateTime here;
+				double seconds;
+				// The stamp is the second word of the build line: with '_' it is read as
+				// yyyyMMdd_Hmmss, otherwise as a Unix time; one that doesn't parse is shown as it is.
+				if (stamp.ToCharArray().Contains('_'))
 				{
-					DateTime here = DateTime.ParseExact(buildArray[1], "yyyyMMdd_Hmmss", CultureInfo.InvariantCulture);
-					dev_updated = here.ToString();
+					if (DateTime.TryParseExact(stamp, "yyyyMMdd_Hmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out here))
+					{
+						dev_updated = here.ToString();
+					}
 				}
-				else
+				else if (double.TryParse(stamp, out seconds))
 				{
-					DateTime here = UnixTimeStampToDateTime(Convert.ToDouble(buildArray[1]));
-					dev_updated = here.ToString();
+					dev_updated = UnixTimeStampToDateTime(seconds).ToString();
 				}
 				device_info.Text = entries[nPosDevName] + '\n';
 				device_info.Text += entries[nPosBuild] + '\n';
 				device_info.Text += dev_updated.ToString() + '\n';
-				dev_date = entries[nPosBuild].Split(' ')[1];
+				dev_date = stamp;
 				status.Content = "Connected";
 				// Download is enabled only after a recognised info reply.
 				download.IsEnabled = true;

@@ -12,10 +12,13 @@ namespace Melody_DFU
 		string port;
 		public bool isConnected;
 		System.IntPtr inst = System.IntPtr.Zero;
+		// Held for the session's life, so the garbage collector cannot reclaim what native code calls.
+		NativeMethods.dfu_callback callback;
 
 		public MelodyDfu(NativeMethods.dfu_callback callback)
 		{
 			// need to have callback handler already body here
+			this.callback = callback;
 			inst = NativeMethods.libdfu_start(callback);
 		}
 

@@ -179,30 +179,45 @@ namespace Melody_DFU
             }
 
             _continue = true;
-            if (finish_token != "")
+            try
             {
-                Thread readThread = new Thread(delegate () { ReadFor(finish_token); });
+                if (finish_token != "")
+                {
+                    Thread readThread = new Thread(delegate () { ReadFor(finish_token); });
 
-                readThread.Start();
-                _serialPort.Write(data, 0, data.Length);
-                // The reader gets at most 500 ms after the write. It is then aborted whether or
-                // not the token came. The second Join waits for the abort to finish before the
-                // port is closed.
-                readThread.Join(500);
-                readThread.Abort();
-                readThread.Join();
+                    readThread.Start();
+                    try
+                    {
+                        _serialPort.Write(data, 0, data.Length);
+                        // The reader gets at most 500 ms after the write. It is then aborted whether
+                        // or not the token came, or the write failed. The second Join waits for the
+                        // abort to finish before the port is closed.
+                        readThread.Join(500);
+                    }
+                    finally
+                    {
+                        readThread.Abort();
+                        readThread.Join();
+                    }
+                }
+                else
+                {
+                        _serialPort.Write(data, 0, data.Length);
+                        // No reply is read; the port stays open 500 ms after the write before closing.
+                        Thread.Sleep(500);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                    _serialPort.Write(data, 0, data.Length);
-                    // No reply is read; the port stays open 500 ms after the write before closing.
-                    Thread.Sleep(500);
+                string mLogstr = string.Format("{0} Failed to write to COM port with {1}", DateTime.Now, ex.ToString());
+                mLog(false, mLogstr);
+                _serialPort.Close();
+                return false;
             }
 
             try
             {
                 _serialPort.DiscardInBuffer();
-                _serialPort.Close();
             }
             catch (System.IO.IOException ex)
             {
@@ -215,6 +230,10 @@ namespace Melody_DFU
                 string mLogstr = string.Format("{0} COM port is already closed. Error: {1}", DateTime.Now, ex.ToString());
                 mLog(false, mLogstr);
                 return false;
+            }
+            finally
+            {
+                _serialPort.Close();
             }
             return true;
         }
@@ -240,12 +259,25 @@ namespace Melody_DFU
             Thread readThread = new Thread(delegate () { ReadFor(finish_token); });
 
             readThread.Start();
-            _serialPort.Write(command, 0, command.Length);
-            readThread.Join(500);
-            readThread.Abort();
-            readThread.Join();
-            _serialPort.DiscardInBuffer();
-            _serialPort.Close();
+            try
+            {
+                _serialPort.Write(command, 0, command.Length);
+                readThread.Join(500);
+            }
+            finally
+            {
+                // Also after a failed write, whose exception then goes on to the caller.
+                readThread.Abort();
+                readThread.Join();
+                try
+                {
+                    _serialPort.DiscardInBuffer();
+                }
+                finally
+                {
+                    _serialPort.Close();
+                }
+            }
 
             // Holds the text up to and including the token on success, or empty when it did not
             // arrive within 500 ms.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -84,6 +85,26 @@ namespace Melody_DFU.Tests
 			Assert.True(finished.WaitOne(5000));
 			dfu.Disconnect();
 			Assert.True(Has(NativeMethods.dfu_event.dfu_event_complete, NativeMethods.dfu_operation.dfu_operation_download, (int)NativeMethods.dfu_result.fail_file_open));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static MelodyDfu StartWithAFreshCallback(out WeakReference handed)
+		{
+			int calls = 0;
+			NativeMethods.dfu_callback fresh = (e, op, bytes_done, bytes_total, percent, result) => calls++;
+			handed = new WeakReference(fresh);
+			return new MelodyDfu(fresh);
+		}
+
+		[Fact]
+		public void TheSessionKeepsItsCallbackAlive()
+		{
+			WeakReference handed;
+			MelodyDfu session = StartWithAFreshCallback(out handed);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.True(handed.IsAlive);
+			session.Dispose();
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace Melody_DFU.Tests
@@ -60,6 +61,43 @@ namespace Melody_DFU.Tests
 			Exception ex = Assert.ThrowsAny<Exception>(() => melody.GetInfo(out info));
 			Assert.Equal("Failed to open COM port /nonexistent/port", ex.Message);
 			Assert.Contains("Failed to open COM port with", logged);
+		}
+
+		[DllImport("libc")]
+		static extern int posix_openpt(int flags);
+		[DllImport("libc")]
+		static extern int grantpt(int fd);
+		[DllImport("libc")]
+		static extern int unlockpt(int fd);
+		[DllImport("libc")]
+		static extern IntPtr ptsname(int fd);
+		[DllImport("libc")]
+		static extern int close(int fd);
+
+		[Fact]
+		public void AFailedWriteClosesThePort()
+		{
+			// A pseudo-terminal that nobody reads: once its buffer is full, a write times out.
+			int master = posix_openpt(0x102); // O_RDWR | O_NOCTTY
+			grantpt(master);
+			unlockpt(master);
+			string port = Marshal.PtrToStringAnsi(ptsname(master));
+			Uart uart = new Uart((isStatus, str) => { }, ports => { });
+			MelodyUart melody = new MelodyUart(ref uart);
+			byte[] data = new byte[1 << 20];
+			string info;
+
+			// SetPortName throws while the port is still open.
+			uart.SetPortName(port);
+			Assert.ThrowsAny<Exception>(() => uart.readFromUart(data, "Ready", out info));
+			uart.SetPortName(port);
+			Assert.False(uart.writeToUart(data, "Ready"));
+			uart.SetPortName(port);
+			Assert.False(uart.writeToUart(data, ""));
+			close(master);
+
+			uart.SetPortName(ModulePort);
+			Assert.True(melody.GetInfo(out info));
 		}
 
 		[Fact]

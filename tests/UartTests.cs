@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 namespace Melody_DFU.Tests
@@ -73,11 +74,15 @@ namespace Melody_DFU.Tests
 		static extern IntPtr ptsname(int fd);
 		[DllImport("libc")]
 		static extern int close(int fd);
+		[DllImport("libc")]
+		static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
 
 		[Fact]
 		public void AFailedWriteClosesThePort()
 		{
 			// A pseudo-terminal that nobody reads: once its buffer is full, a write times out.
+			// It keeps sending "Ready", so each reader ends by itself: under Mono, aborting a reader
+			// that is still polling the port can crash the runtime.
 			int master = posix_openpt(0x102); // O_RDWR | O_NOCTTY
 			grantpt(master);
 			unlockpt(master);
@@ -85,6 +90,17 @@ namespace Melody_DFU.Tests
 			Uart uart = new Uart((isStatus, str) => { }, ports => { });
 			MelodyUart melody = new MelodyUart(ref uart);
 			byte[] data = new byte[1 << 20];
+			byte[] ready = uart.GetBytes("Ready");
+			bool feeding = true;
+			Thread feed = new Thread(() =>
+			{
+				while (feeding)
+				{
+					write(master, ready, (IntPtr)ready.Length);
+					Thread.Sleep(20);
+				}
+			});
+			feed.Start();
 			string info;
 
 			// SetPortName throws while the port is still open.
@@ -94,6 +110,8 @@ namespace Melody_DFU.Tests
 			Assert.False(uart.writeToUart(data, "Ready"));
 			uart.SetPortName(port);
 			Assert.False(uart.writeToUart(data, ""));
+			feeding = false;
+			feed.Join();
 			close(master);
 
 			uart.SetPortName(ModulePort);

@@ -178,7 +178,7 @@ namespace Melody_DFU
         /// referenced for as long as the session lives. If the garbage collector reclaims it, the
         /// native side calls into freed memory.
         /// </summary>
-        public delegate void dfu_callback(int e, int op, int bytes_done, int bytess_total, float percent, int result);
+        public delegate void dfu_callback(int e, int op, int bytes_done, int bytes_total, float percent, int result);
 
         #region Native Library Functions
 

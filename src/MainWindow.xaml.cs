@@ -390,16 +390,14 @@ namespace Melody_DFU
 												float percent,
 												int result)
 		{
-			NativeMethods.dfu_event evcast = (NativeMethods.dfu_event)ev;
 			// Cast only to print the result's name next to its number.
-			NativeMethods.dfu_result opcast = (NativeMethods.dfu_result)result;
+			NativeMethods.dfu_result result_name = (NativeMethods.dfu_result)result;
 
-			switch (evcast)
+			switch ((NativeMethods.dfu_event)ev)
 			{
 				case NativeMethods.dfu_event.dfu_event_started:
 					{
-						NativeMethods.dfu_operation opstart = (NativeMethods.dfu_operation)op;
-						switch (opstart)
+						switch ((NativeMethods.dfu_operation)op)
 						{
 							case NativeMethods.dfu_operation.dfu_operation_inactive: break;
 							case NativeMethods.dfu_operation.dfu_operation_idle: break;
@@ -417,8 +415,7 @@ namespace Melody_DFU
 
 				case NativeMethods.dfu_event.dfu_event_in_progress:
 					{
-						NativeMethods.dfu_operation opprogress = (NativeMethods.dfu_operation)op;
-						switch (opprogress)
+						switch ((NativeMethods.dfu_operation)op)
 						{
 							case NativeMethods.dfu_operation.dfu_operation_download:
 								// Only whole-percent changes are reported: 12.3 then 12.9 both
@@ -448,8 +445,7 @@ namespace Melody_DFU
 				case NativeMethods.dfu_event.dfu_event_disconnected: break;
 				case NativeMethods.dfu_event.dfu_event_complete:
 					{
-						NativeMethods.dfu_operation opcomplete = (NativeMethods.dfu_operation)op;
-						switch (opcomplete)
+						switch ((NativeMethods.dfu_operation)op)
 						{
 							case NativeMethods.dfu_operation.dfu_operation_upload:
 							case NativeMethods.dfu_operation.dfu_operation_download:
@@ -458,7 +454,7 @@ namespace Melody_DFU
 								// way.
 								if (result != 0)
 								{
-									update_status(string.Concat("Error ", result, " \"", opcast.ToString() + '\"'), true);
+									update_status(string.Concat("Error ", result, " \"", result_name.ToString() + '\"'), true);
 									dfu.Disconnect();
 								}
 								else
@@ -473,7 +469,7 @@ namespace Melody_DFU
 								}
 								else
 								{
-									update_status(string.Concat("Error ", result, " \"", opcast.ToString() + '\"'), true);
+									update_status(string.Concat("Error ", result, " \"", result_name.ToString() + '\"'), true);
 								}
 								dfu.Disconnect();
 								break;

@@ -109,14 +109,14 @@ namespace Melody_DFU
 		private void UpdateFileInfo(string name)
 		{
 			// query the file
-			StringBuilder sb_data = new StringBuilder(new string(' ', 4096)); ;
-			UInt16 data_release = 0;
-			UInt16 data_type = 0;
-			UInt16 manufacturer_id = 0;
+			StringBuilder sb_data = new StringBuilder(new string(' ', 4096));
+			UInt16 vendor = 0;
+			UInt16 product = 0;
+			UInt16 device = 0;
 
 
 			NativeMethods.libdfu_get_file_info(name,
-				sb_data, ref data_release, ref data_type, ref manufacturer_id);
+				sb_data, ref vendor, ref product, ref device);
 
 			file_info.Text = string.Format("{0}\n", sb_data);
 
@@ -127,13 +127,13 @@ namespace Melody_DFU
 			// A file is shown only if an entry contains "Melody" and one contains "Audio" or,
 			// failing that, "Data".
 			int nPosDevName = Array.FindIndex(data_entries, row => row.Contains("Melody"));
-			int nPosAudio = Array.FindIndex(data_entries, row => row.Contains("Audio"));
+			int nPosType = Array.FindIndex(data_entries, row => row.Contains("Audio"));
 			MelodyType type = MelodyType.Unknown;
 
-			if (nPosAudio < 0)
+			if (nPosType < 0)
 			{
-				nPosAudio = Array.FindIndex(data_entries, row => row.Contains("Data"));
-				if (nPosAudio >= 0)
+				nPosType = Array.FindIndex(data_entries, row => row.Contains("Data"));
+				if (nPosType >= 0)
 				{
 					type = MelodyType.Data;
 				}

@@ -111,11 +111,11 @@ namespace Melody_DFU.Tests
 		public void GetFileInfoReadsTheComment()
 		{
 			StringBuilder sb_data = new StringBuilder(new string(' ', 4096));
-			UInt16 data_release = 0;
-			UInt16 data_type = 0;
-			UInt16 manufacturer_id = 0;
+			UInt16 vendor = 0;
+			UInt16 product = 0;
+			UInt16 device = 0;
 
-			NativeMethods.libdfu_get_file_info(file, sb_data, ref data_release, ref data_type, ref manufacturer_id);
+			NativeMethods.libdfu_get_file_info(file, sb_data, ref vendor, ref product, ref device);
 			Assert.Equal(Comment, sb_data.ToString());
 		}
 	}

@@ -274,15 +274,15 @@ namespace Melody_DFU
 				string[] buildArray = entries[nPosBuild].Split(' ');
 				string stamp = buildArray.Length > 1 ? buildArray[1] : string.Empty;
 				string dev_updated = stamp;
-				DateTime here;
+				DateTime parse_dt;
 				double seconds;
 				// The stamp is the second word of the build line: with '_' it is read as
 				// yyyyMMdd_Hmmss, otherwise as a Unix time; one that doesn't parse is shown as it is.
 				if (stamp.ToCharArray().Contains('_'))
 				{
-					if (DateTime.TryParseExact(stamp, "yyyyMMdd_Hmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out here))
+					if (DateTime.TryParseExact(stamp, "yyyyMMdd_Hmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out parse_dt))
 					{
-						dev_updated = here.ToString();
+						dev_updated = parse_dt.ToString();
 					}
 				}
 				else if (double.TryParse(stamp, out seconds))
@@ -291,7 +291,7 @@ namespace Melody_DFU
 				}
 				device_info.Text = entries[nPosDevName] + '\n';
 				device_info.Text += entries[nPosBuild] + '\n';
-				device_info.Text += dev_updated.ToString() + '\n';
+				device_info.Text += dev_updated + '\n';
 				dev_date = stamp;
 				status.Content = "Connected";
 				// Download is enabled only after a recognised info reply.

@@ -82,8 +82,8 @@ namespace Melody_DFU
 
                 tmp += _serialPort.ReadExisting();
             }
-            string difLog = string.Format("{0} ===> ReadForAOK received {1} over UART", DateTime.Now, tmp);
-            mLog(false, difLog);
+            string readLog = string.Format("{0} ===> ReadForAOK received {1} over UART", DateTime.Now, tmp);
+            mLog(false, readLog);
         }
 
         public void ReadForResult()
@@ -115,8 +115,8 @@ namespace Melody_DFU
 
                 tmp += _serialPort.ReadExisting();
             }
-            string difLog = string.Format("{0} ===> ReadForResult received {1} over UART", DateTime.Now, tmp);
-            mLog(false, difLog);
+            string readLog = string.Format("{0} ===> ReadForResult received {1} over UART", DateTime.Now, tmp);
+            mLog(false, readLog);
         }
 
         public void SetPortName(string portName)

@@ -390,8 +390,8 @@ namespace Melody_DFU
 												float percent,
 												int result)
 		{
-			// Cast only to print the result's name next to its number.
-			NativeMethods.dfu_result result_name = (NativeMethods.dfu_result)result;
+			// Cast to compare with success and to print the result's name next to its number.
+			NativeMethods.dfu_result result_code = (NativeMethods.dfu_result)result;
 
 			switch ((NativeMethods.dfu_event)ev)
 			{
@@ -452,9 +452,9 @@ namespace Melody_DFU
 								// A download error ends the run and disconnects; on success the
 								// run continues until the manifest event, which disconnects either
 								// way.
-								if (result != 0)
+								if (result_code != NativeMethods.dfu_result.success)
 								{
-									update_status(string.Concat("Error ", result, " \"", result_name.ToString() + '\"'), true);
+									update_status(string.Concat("Error ", result, " \"", result_code.ToString() + '\"'), true);
 									dfu.Disconnect();
 								}
 								else
@@ -463,13 +463,13 @@ namespace Melody_DFU
 								}
 								break;
 							case NativeMethods.dfu_operation.dfu_operation_manifest:
-								if (result == 0)
+								if (result_code == NativeMethods.dfu_result.success)
 								{
 									update_status("Update Complete", true);
 								}
 								else
 								{
-									update_status(string.Concat("Error ", result, " \"", result_name.ToString() + '\"'), true);
+									update_status(string.Concat("Error ", result, " \"", result_code.ToString() + '\"'), true);
 								}
 								dfu.Disconnect();
 								break;

@@ -323,7 +323,7 @@ namespace Melody_DFU
 			// failure branch runs.
 			dfu.Connect((string)com_ports.SelectedItem);
 
-			// asnc start
+			// async start
 			if (!dfu.StartDownload(dfu_file.Text))
 			{
 				update_status("Update failed to start.", false);
@@ -500,7 +500,7 @@ namespace Melody_DFU
 			// set.
 			dfu.Connect((string)com_ports.SelectedItem);
 
-			// asnc start
+			// async start
 			if (!dfu.StartDownload(dfu_file.Text))
 			{
 				update_status("Update failed to start.", false);
